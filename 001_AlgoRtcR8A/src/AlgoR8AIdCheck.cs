@@ -4,8 +4,6 @@ using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoPhy;
-using ERun=AlgoRtc.EBaseRun;
-using EDut=AlgoRtc.EDut;
 
 
 namespace AlgoRtcR8A

@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoPhy;
-using ERun = AlgoRtc.EBaseRun;
-using EDut = AlgoRtc.EDut;
 using DataIO.Logger;
 
 namespace AlgoRtcR8A

@@ -1,14 +1,13 @@
 using AlgoFoundation;
 using AlgoPhy;
 using VallaLia;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using System;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using ViperExceptions;
-using AlgoPhy.Packets;
 
 namespace AlgoRtcR8A
 {
@@ -23,7 +22,7 @@ namespace AlgoRtcR8A
 		private long              _pageSize;
 		private uint              _startOffset;
 
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 		private bool _enabled = true;
 

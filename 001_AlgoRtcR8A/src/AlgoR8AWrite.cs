@@ -1,15 +1,14 @@
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoPhy;
 using VallaLia;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using System;
 using System.Threading;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using ViperExceptions;
-using AlgoPhy.Packets;
 
 namespace AlgoRtcR8A
 {
@@ -25,7 +24,7 @@ namespace AlgoRtcR8A
 
 		private IAlgoFpgaApi _api  = null;
 
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 		private uint _startOffset;
 		private bool _enabled = true;
 
@@ -214,7 +213,7 @@ namespace AlgoRtcR8A
 		{
 		}
 
-		public bool Validate(System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public bool Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
 		{ return false; }
 
 		public virtual bool Test(Collection<DriverValidationError> errors)

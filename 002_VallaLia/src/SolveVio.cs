@@ -1,5 +1,5 @@
-using BrirelinBase;
-using BrirelinPhy;
+using AlgoBase;
+using AlgoPhy;
 using System;
 using System.Text;
 using System.Threading;
@@ -9,7 +9,7 @@ namespace VallaLia
     public class SolveVio : IMicroBlaze
 
     {
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
         public class MbRegister
         {
             public const uint MB_STATUS_WORD = 0x0;
