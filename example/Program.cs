@@ -47,13 +47,13 @@ namespace Example
             }
             var enabled = files.Keys.ToArray();
 
-            var programmed = RunFlow("Programming", ExecutionFlowType.Programming, algo, api, enabled, files, output);
-            var read = RunFlow("Read", ExecutionFlowType.Read, algo, api, enabled, files, output);
+            var programmed = RunFlow("Programming", ExecutionFlowType.Programming, algo, enabled, files, output);
+            var read = RunFlow("Read", ExecutionFlowType.Read, algo, enabled, files, output);
             return programmed && read ? 0 : 1;
         }
 
-        private static bool RunFlow(string name, ExecutionFlowType type, AlgoR8A algo, VhdlMB3_V03Api api, int[] enabled,
-            Dictionary<int, byte[]> files, TextWriter output)
+        private static bool RunFlow(string name, ExecutionFlowType type, AlgoR8A algo, int[] enabled, Dictionary<int, byte[]> files,
+            TextWriter output)
         {
             try
             {
@@ -64,7 +64,7 @@ namespace Example
                         ((IRun)step.Operation).Run();
                     else
                         foreach (var region in step.Regions)
-                            RunRegion(step.Type, algo.MemoryRegions[region], files[region], api);
+                            RunRegion(step.Type, algo.MemoryRegions[region], files[region], algo.FpgaApiMb3V03);
                 }
                 output.WriteLine("{0}: PASS", name);
                 return true;
