@@ -26,6 +26,8 @@ namespace AlgoRtcR8A.Tests
             Assert.True(up.IndexOf("EX1=1") > up.IndexOf("Vcc on 1.8V"));
             Assert.Equal(new[] { "Vcc off", "Vio off", "Vpp off" }, down.Where(line => line.StartsWith("V")));
             Assert.True(down.IndexOf("EX1=0") < down.IndexOf("Vcc off"));
+            Assert.All(up.Where(line => line.StartsWith("EX") && line.EndsWith("=1")),
+                line => Assert.Contains(line.Replace("=1", "=0"), down.TakeWhile(step => step != "Vio off")));
         }
 
         [Fact]

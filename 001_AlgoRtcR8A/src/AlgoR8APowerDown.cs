@@ -52,6 +52,7 @@ namespace AlgoRtcR8A
             _api.SetPin("EX3", false); //SCL_OD
 
             System.Threading.Thread.Sleep(10);
+            _api.SetPin("EX13", false); // raised by power up once Vio is on
             // EX1 goes low last, just before Vcc is removed; power up raises it only after Vcc is
             // on.
             _api.SetPin("EX1", false);
