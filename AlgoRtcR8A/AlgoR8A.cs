@@ -181,8 +181,7 @@ namespace AlgoRtcR8A
 
         public override bool Validate(ref System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            var valid = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-            return valid;
+            return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         }
 
         public override string CollectDeviceInfo()

@@ -77,7 +77,7 @@ namespace AlgoRtcR8A
             // Offset = start address + slice index * slice size; for example 0x1000 + 3 * 0x200 =
             // 0x1600. The product is computed as a long, and the uint cast keeps only the low 32
             // bits.
-            _startOffset = (uint)(_memStartAddr + startSliceIndex * (long)region.SliceSizeBytes);
+            _startOffset = (uint)(_memStartAddr + startSliceIndex * region.SliceSizeBytes);
         }
 
         public void EndRange(int[] rangeCrcs)     // does nothing, there is a range in AlgoOtpData. All are probably redundant

@@ -136,11 +136,10 @@ namespace VallaLia
             recbytes = _api.MBReadMemory(MbRegister.MB_PARAM_B);
 
 
-            byte[] retdata;
             // The full bytecount bytes are always read from DRAM, whatever recbytes says, so
             // logstr can hold bytes past the received count. The cast to int turns counts above
             // int.MaxValue negative.
-            retdata = _api.MBReadDRAM(0x100000, (int)bytecount);
+            byte[] retdata = _api.MBReadDRAM(0x100000, (int)bytecount);
 
 
             // ASCII decoding turns any byte above 0x7F into '?'.
@@ -174,10 +173,9 @@ namespace VallaLia
             recbytes = _api.MBReadMemory(MbRegister.MB_PARAM_B);
 
 
-            byte[] retdata;
             // The full bytecount bytes are always read from DRAM, whatever recbytes says, so
             // logstr can hold bytes past the received count.
-            retdata = _api.MBReadDRAM(0x100000, (int)bytecount);
+            byte[] retdata = _api.MBReadDRAM(0x100000, (int)bytecount);
 
 
             logstr = System.Text.Encoding.ASCII.GetString(retdata);
@@ -289,7 +287,7 @@ namespace VallaLia
             _api.MBWriteMemory(MbCommands.WRITE_DMA, MbRegister.MB_COMMAND_WORD);
 
 
-            uint status = WaitCommandExecution();
+            WaitCommandExecution();
 
             return apiResp;
         }
@@ -352,7 +350,7 @@ namespace VallaLia
                 uint rx = _api.MBReadMemory(MbRegister.MB_DATA_ONE);
                 uint addr = _api.MBReadMemory(MbRegister.MB_DATA_TWO);
                 uint tx = _api.MBReadMemory(MbRegister.MB_PARAM_A);
-                apiResp.ResponseString = string.Format($" WaitBlockDMA Failed at {addr:X}: Rx: 0x{rx:X8}, Tx: 0x{tx:X8}, status: 0x{status:X8} ");
+                apiResp.ResponseString = $" WaitBlockDMA Failed at {addr:X}: Rx: 0x{rx:X8}, Tx: 0x{tx:X8}, status: 0x{status:X8} ";
                 apiResp.Fail = true;
             }
             return apiResp;
