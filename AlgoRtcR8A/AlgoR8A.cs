@@ -322,12 +322,12 @@ namespace AlgoRtcR8A
 
             // Address 0x10 is read only so its value can be logged, and the value does not affect
             // what happens next.
-            UInt32 dataRead = _api.MBReadMemory(0x00000010, false);
+            UInt32 dataRead = _api.MBReadMemory(SolveVio.MbRegister.MB_DATA, false);
             Logger.Info(" Serial --- Version from JTAG c-code: {0:X8}", dataRead);
 
             for (int i = 0; i < 10; i++)
             {
-                dataRead = _api.MBReadMemory(0x00000000, false);
+                dataRead = _api.MBReadMemory(SolveVio.MbRegister.MB_STATUS_WORD, false);
                 Logger.Info(" Serial --- Check if ByteCode is running 1st HS: {0:X8}", dataRead);
                 if (dataRead == 0x12050baa) break;
             }
@@ -337,11 +337,11 @@ namespace AlgoRtcR8A
 
             // This write starts the second handshake. The controller must already have answered
             // with the first value, or it will not reply with the second one.
-            _api.MBWriteMemory(0x0000000F, 0x00000004, false);
+            _api.MBWriteMemory(0x0000000F, SolveVio.MbRegister.MB_COMMAND_WORD, false);
 
             for (int i = 0; i < 10; i++)
             {
-                dataRead = _api.MBReadMemory(0x00000000, false);
+                dataRead = _api.MBReadMemory(SolveVio.MbRegister.MB_STATUS_WORD, false);
                 Logger.Info(" Serial --- Check if ByteCode is running 2nd HS: {0:X8}", dataRead);
                 if (dataRead == 0x67090055) break;
             }
